@@ -1,0 +1,93 @@
+using System;
+
+namespace AlveVel.Models
+{
+    /// <summary>
+    /// Ok results leave ErrorMessage empty; Fail results leave Data at its default.
+    /// </summary>
+    public class ApiResult<T>
+    {
+        public bool IsSuccess { get; private set; }
+        public T? Data { get; private set; }
+        public string ErrorMessage { get; private set; } = string.Empty;
+        public ErrorType ErrorType { get; private set; } = ErrorType.None;
+
+        public static ApiResult<T> Ok(T data) =>
+            new ApiResult<T>
+            {
+                IsSuccess = true,
+                Data = data,
+                ErrorType = ErrorType.None
+            };
+
+        /// <summary>
+        /// With no type given, failures are classed as Network.
+        /// </summary>
+        public static ApiResult<T> Fail(string message, ErrorType type = ErrorType.Network) =>
+            new ApiResult<T>
+            {
+                IsSuccess = false,
+                ErrorMessage = message,
+                ErrorType = type
+            };
+    }
+
+    public class DownloadOutcome
+    {
+        public bool Success { get; init; }
+        public bool Cancelled { get; init; }
+        public string ErrorMessage { get; init; } = string.Empty;
+        /// <summary>
+        /// Relative path, resolved against the process working directory when used.
+        /// </summary>
+        public string ContestPath { get; init; } = @"resources\app\bin\contest.exe";
+
+        public byte[]? ConfigBytes { get; init; }
+        public byte[]? InfoBytes { get; init; }
+    }
+
+    internal class ErrorResponse
+    {
+        public int StatusCode { get; set; }
+        public string Message { get; set; } = string.Empty;
+        public string Error { get; set; } = string.Empty;
+    }
+
+    public class ExamItem
+    {
+        public int ExamId { get; set; }
+        public string ExamName { get; set; } = string.Empty;
+        public string ExamCategory { get; set; } = string.Empty;
+        public bool IsActive { get; set; }
+    }
+
+    public class ExamResult
+    {
+        public int ExamId { get; set; }
+        /// <summary>
+        /// Defaults to "official" when the mode is not set.
+        /// </summary>
+        public string TestMode { get; set; } = "official";
+        public DateTime ExamDate { get; set; }
+        public int TotalScore { get; set; }
+        public bool PassStatus { get; set; }
+        public string Duration { get; set; } = string.Empty;
+        /// <summary>
+        /// Holds serialized JSON as a string rather than a structured object.
+        /// </summary>
+        public string ResultDetails_Json { get; set; } = string.Empty;
+        public string LaunchToken { get; set; } = string.Empty;
+
+    }
+
+    public class DownloadUrlResponse
+    {
+        public int ExamId { get; set; }
+        public string ExamName { get; set; } = string.Empty;
+        public string ExamCategory { get; set; } = string.Empty;
+        public string DownloadExamUrl { get; set; } = string.Empty;
+        public string DownloadGraderUrl { get; set; } = string.Empty;
+        public string DownloadInforUrl { get; set; } = string.Empty;
+        public DateTime ExpiresAt { get; set; }
+    }
+}
