@@ -3,6 +3,8 @@ using AlveVel.ViewModels;
 using System.Collections.Generic;
 using System.Windows;
 
+namespace AlveVel.Services;
+
 /// <summary>
 /// Opens a dialog per view model and keeps the view-model-to-window mapping so the view model can
 /// later close its own window.

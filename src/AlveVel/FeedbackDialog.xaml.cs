@@ -41,7 +41,7 @@ namespace AlveVel
             btnSubmit.IsEnabled = false;
             btnSubmit.Content = "提交中...";
 
-            var result = await ServiceLocator.ExamFeedbackService.SubmitFeedback(submit);
+            var result = await ServiceLocator.ExamFeedbackService.SubmitFeedbackAsync(submit);
             // Re-enabled on either outcome, so after a failure the same text can be sent again.
             btnSubmit.IsEnabled = true;
             btnSubmit.Content = "提交";

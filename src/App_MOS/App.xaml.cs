@@ -194,7 +194,7 @@ public partial class App : Application
             }
             else
             {
-                await ServiceLocator.AuthService.SignOutAsync();
+                await ServiceLocator.AuthService.LogoutAsync();
                 await Task.Delay(2000);
                 Shutdown();
             }

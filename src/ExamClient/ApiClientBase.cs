@@ -49,7 +49,7 @@ namespace ExamClient
                     // Checked again after the lock is taken, because a caller that waited may find
                     // the token already renewed by the one ahead of it.
                     if (TokenStore.IsExpired())
-                        await ServiceLocator.AuthService.CheckAccessTokenValid();
+                        await ServiceLocator.AuthService.LoginAsync();
                 }
                 finally
                 {

@@ -27,7 +27,7 @@ namespace ExamClient
 
             try
             {
-                var url = "https://api.exam-portal.example/api/auth/refresh";
+                var url = "api/auth/refresh";
 
                 var response = await _client.PostAsync(url, content);
                 if (!response.IsSuccessStatusCode)
@@ -67,7 +67,7 @@ namespace ExamClient
 
             try
             {
-                var url = "https://api.exam-portal.example/api/auth/logout";
+                var url = "api/auth/logout";
 
                 await _client.PostAsync(url, content);
             }

@@ -91,3 +91,100 @@ namespace AlveVel.Models
         public DateTime ExpiresAt { get; set; }
     }
 }
+
+namespace AlveVel.Models
+{
+    public enum ErrorType
+    {
+        None,
+        Network,
+        Unauthorized,
+        Forbidden,
+        NotFound,
+        ServerError,
+        Connection
+    }
+
+    /// <summary>
+    /// One graded task as it is posted with the result and read back on the result screen.
+    /// </summary>
+    public class UserAnswer
+    {
+        public string Content { get; set; } = string.Empty;
+        public bool IsCorrect { get; set; }
+        public int Score { get; set; }
+        public string Category { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// One task of a project as read from the info workbook.
+    /// </summary>
+    public class Question
+    {
+        public string Content { get; set; } = string.Empty;
+        public int Score { get; set; }
+        public string Category { get; set; } = string.Empty;
+        public string Hint { get; set; } = string.Empty;
+    }
+
+    public class VerifyOutcome
+    {
+        public bool Success { get; init; }
+        public string ErrorMessage { get; init; } = string.Empty;
+        public VerifyTokenResponse? Data { get; init; }
+    }
+
+    public class LoginResponse
+    {
+        public string AccessToken { get; set; } = string.Empty;
+        public string RefreshToken { get; set; } = string.Empty;
+        public int ExpiresIn { get; set; }
+    }
+
+    /// <summary>
+    /// The login tokens for the session, with the exam that the launch token opens.
+    /// </summary>
+    public class VerifyTokenResponse : LoginResponse
+    {
+        public int ExamId { get; set; }
+        public string ExamName { get; set; } = string.Empty;
+        public string TestMode { get; set; } = string.Empty;
+        public List<string> AnswerVideos { get; set; } = new();
+    }
+
+    public class SubmitFeedback
+    {
+        public int ExamId { get; set; }
+        public string Title { get; set; } = string.Empty;
+        public string Content { get; set; } = string.Empty;
+    }
+
+    public class FeedbackSummaryResponse
+    {
+        public int FeedbackId { get; set; }
+    }
+
+    public class ExamResultResponse
+    {
+        public int ResultId { get; set; }
+    }
+
+    public class ExamResultDetailResponse
+    {
+        public string ExamName { get; set; } = string.Empty;
+        public int TotalScore { get; set; }
+        public bool PassStatus { get; set; }
+        public string AppType { get; set; } = string.Empty;
+        public string Version { get; set; } = string.Empty;
+        public string SubjectName { get; set; } = string.Empty;
+        public string Duration { get; set; } = string.Empty;
+        public string TestMode { get; set; } = string.Empty;
+        public string Level { get; set; } = string.Empty;
+        public string Language { get; set; } = string.Empty;
+        /// <summary>
+        /// UTC, as posted with the result.
+        /// </summary>
+        public DateTime ExamDate { get; set; }
+        public string ResultDetails_Json { get; set; } = string.Empty;
+    }
+}
