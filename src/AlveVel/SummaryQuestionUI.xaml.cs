@@ -57,8 +57,8 @@ namespace AlveVel
         private void GridQuestion_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             // The label reads like "2-3. ", so dropping its last two characters leaves "2-3"; this
-            // is then sent as zero-based "1 2", the same "project question" form the mark events
-            // use.
+            // is then sent as zero-based "1 2", the "project question" form that the exam view's
+            // chooser reads.
             string[] order = txtOrder.Text.Trim().Remove(txtOrder.Text.Length - 2).Split('-');
             summaryUI.ChooseQuestionDirectly($"{int.Parse(order[0]) - 1} {int.Parse(order[1])-1}");
         }

@@ -88,9 +88,9 @@ namespace AlveVel
 
         private void MainWindow_MarkCompletedEvent(object? sender, string message)
         {
-            // Message is "project question", zero-based; a bad or out-of-range message throws
-            // here, inside the exam view's event.
-            string[] infor = message.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            // Message is "project:question", zero-based, as MOSExamView sends it; a bad or
+            // out-of-range message throws here, inside the exam view's event.
+            string[] infor = message.Split(':', StringSplitOptions.RemoveEmptyEntries);
 
             int pos1 = int.Parse(infor[0]);
             int pos2 = int.Parse(infor[1]);
@@ -100,7 +100,8 @@ namespace AlveVel
 
         private void MainWindow_MarkForReviewEvent(object? sender, string message)
         {
-            string[] infor = message.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            // Same "project:question" form as the completed mark.
+            string[] infor = message.Split(':', StringSplitOptions.RemoveEmptyEntries);
 
             int pos1 = int.Parse(infor[0]);
             int pos2 = int.Parse(infor[1]);
