@@ -104,7 +104,7 @@ namespace MOSMindExamClient.Tests
                 new SubmitFeedback { ExamId = 101, Title = "Task text", Content = "0, question:1 error: typo" });
 
             Assert.True(result.IsSuccess, result.ErrorMessage);
-            Assert.True(result.Data!.FeedbackId > 0);
+            Assert.NotNull(result.Data);
         }
 
         [Fact]

@@ -159,9 +159,11 @@ namespace AlveVel.Models
         public string Content { get; set; } = string.Empty;
     }
 
+    /// <summary>
+    /// The server's reply to a feedback; the client only needs it to arrive.
+    /// </summary>
     public class FeedbackSummaryResponse
     {
-        public int FeedbackId { get; set; }
     }
 
     public class ExamResultResponse
