@@ -22,6 +22,12 @@ namespace MaterialDesignThemes.Wpf
             nameof(Kind), typeof(PackIconKind), typeof(PackIcon),
             new PropertyMetadata(PackIconKind.Check, (d, e) => ((PackIcon)d).Content = e.NewValue.ToString()));
 
+        public PackIcon()
+        {
+            // The change callback does not run for a kind equal to the default one.
+            Content = Kind.ToString();
+        }
+
         public PackIconKind Kind
         {
             get => (PackIconKind)GetValue(KindProperty);
