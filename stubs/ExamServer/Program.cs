@@ -28,7 +28,7 @@ app.MapPost("consumer/mos/exams/verify-token", (VerifyRequest request) =>
     if (launch == null) return Error(401, "The launch token is not valid.");
 
     var exam = exams[launch.ExamId];
-    var session = state.Open(launch.Token, exam.ExamId);
+    var session = state.Open(exam.ExamId);
     return Results.Ok(new
     {
         session.AccessToken,

@@ -3,9 +3,8 @@ using System.Security.Cryptography;
 
 namespace ExamServer
 {
-    public class Session(string launchToken, int examId)
+    public class Session(int examId)
     {
-        public string LaunchToken { get; } = launchToken;
         public int ExamId { get; } = examId;
         public string AccessToken { get; set; } = string.Empty;
         public string RefreshToken { get; set; } = string.Empty;
@@ -27,9 +26,9 @@ namespace ExamServer
         private readonly Dictionary<int, ExamResultRequest> _results = new();
         private readonly List<FeedbackRequest> _feedback = new();
 
-        public Session Open(string launchToken, int examId)
+        public Session Open(int examId)
         {
-            var session = new Session(launchToken, examId);
+            var session = new Session(examId);
             lock (_lock) Issue(session);
             return session;
         }
