@@ -35,6 +35,22 @@ namespace MOSMindExamClient.Tests
         }
 
         [Fact]
+        public async Task VerifyToken_WithNothingListening_ReportsNoServerConnection()
+        {
+            HttpClient fixtureClient = ApiClient.Client;
+            string? fixtureUrl = Environment.GetEnvironmentVariable("EXAM_API_URL");
+            Environment.SetEnvironmentVariable("EXAM_API_URL", $"http://127.0.0.1:{ExamServerFixture.FreePort()}/");
+            ApiClient.CreateClient();
+            var verifier = new TokenVerifier();
+            Environment.SetEnvironmentVariable("EXAM_API_URL", fixtureUrl);
+            typeof(ApiClient).GetProperty(nameof(ApiClient.Client))!.SetValue(null, fixtureClient);
+
+            var result = await verifier.VerifyTokenAsync(ExamServerFixture.PracticeToken, "1.0");
+
+            Assert.Equal((ErrorType.Connection, "Không có kết nối server."), (result.ErrorType, result.ErrorMessage));
+        }
+
+        [Fact]
         public async Task RetryHelper_ClassifiesRefusedConnectionsAndServerStatuses()
         {
             var refused = await RefusedConnectionAsync($"http://127.0.0.1:{ExamServerFixture.FreePort()}/");

@@ -50,7 +50,7 @@ namespace ExamClient
                 // network error.
                 if (data == null)
                     return ApiResult<VerifyTokenResponse>.Fail(
-                        "Ph·∫£n h·ªìi r·ªóng t·ª´ server.", ErrorType.Network);
+                        "Phản hồi rỗng từ server.", ErrorType.Network);
                 // Tokens are stored only after a successful, non-empty response, before the result
                 // is returned.
                 TokenStore.SetTokens(data.AccessToken, data.RefreshToken, data.ExpiresIn);
@@ -62,7 +62,7 @@ namespace ExamClient
                 // Network.
                 if (RetryHelper.IsNetworkFailure(ex))
                     return ApiResult<VerifyTokenResponse>
-                        .Fail("Kh√¥ng c√≥ k·∫øt n·ªëi server.", ErrorType.Connection);
+                        .Fail("Không có kết nối server.", ErrorType.Connection);
 
                 return ApiResult<VerifyTokenResponse>
                     .Fail(ex.Message, ErrorType.Network);
@@ -70,14 +70,14 @@ namespace ExamClient
             catch (TaskCanceledException)
             {
                 return ApiResult<VerifyTokenResponse>
-                    .Fail("Server ph·∫£n h·ªìi qu√° l√¢u.", ErrorType.Network);
+                    .Fail("Server phản hồi quá lâu.", ErrorType.Network);
             }
             catch (Exception ex)
             {
                 // Anything else, including JSON parse errors, comes back as a failed result with
                 // ErrorType.None rather than being thrown.
                 return ApiResult<VerifyTokenResponse>
-                    .Fail("L·ªói kh√¥ng x√°c ƒë·ªãnh: " + ex.Message, ErrorType.None);
+                    .Fail("Lỗi không xác định: " + ex.Message, ErrorType.None);
             }
         }
 
