@@ -40,7 +40,9 @@ public class CachedString093
 
     public List<bool> CachedString096(int project)
     {
-        using var workbook = new XLWorkbook(_projectPaths[project]);
+        // Excel holds the open project for writing, so it is read through a stream that shares it.
+        using var stream = new FileStream(_projectPaths[project], FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        using var workbook = new XLWorkbook(stream);
         return Rules[project].Select(rule => rule(workbook)).ToList();
     }
 
