@@ -34,20 +34,30 @@ namespace MOSMindExamClient.Tests
             Assert.Equal((await RefusedConnectionAsync(closed)).Message, refused.ErrorMessage);
         }
 
-        [Fact]
-        public async Task VerifyToken_WithNothingListening_ReportsNoServerConnection()
+        /// <summary>
+        /// A TokenVerifier whose client calls baseUrl; the fixture's client is given back after.
+        /// </summary>
+        private static TokenVerifier VerifierAt(string baseUrl)
         {
             HttpClient fixtureClient = ApiClient.Client;
             string? fixtureUrl = Environment.GetEnvironmentVariable("EXAM_API_URL");
-            Environment.SetEnvironmentVariable("EXAM_API_URL", $"http://127.0.0.1:{ExamServerFixture.FreePort()}/");
+            Environment.SetEnvironmentVariable("EXAM_API_URL", baseUrl);
             ApiClient.CreateClient();
             var verifier = new TokenVerifier();
             Environment.SetEnvironmentVariable("EXAM_API_URL", fixtureUrl);
             typeof(ApiClient).GetProperty(nameof(ApiClient.Client))!.SetValue(null, fixtureClient);
+            return verifier;
+        }
 
-            var result = await verifier.VerifyTokenAsync(ExamServerFixture.PracticeToken, "1.0");
+        [Fact]
+        public async Task VerifyToken_WithNothingListening_ReportsNoServerConnection_AndAnEmptyErrorReplyKeepsItsStatus()
+        {
+            var result = await VerifierAt($"http://127.0.0.1:{ExamServerFixture.FreePort()}/").VerifyTokenAsync(ExamServerFixture.PracticeToken, "1.0");
+            // A route the server lacks answers 404 with an empty body.
+            var empty = await VerifierAt(Environment.GetEnvironmentVariable("EXAM_API_URL") + "no/such/base/").VerifyTokenAsync(ExamServerFixture.PracticeToken, "1.0");
 
             Assert.Equal((ErrorType.Connection, "Không có kết nối server."), (result.ErrorType, result.ErrorMessage));
+            Assert.Equal((ErrorType.NotFound, "Lỗi từ server (404)."), (empty.ErrorType, empty.ErrorMessage));
         }
 
         [Fact]

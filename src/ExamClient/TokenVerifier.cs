@@ -36,12 +36,18 @@ namespace ExamClient
                 if (!response.IsSuccessStatusCode)
                 {
                     // Case-insensitive matching lets the server's camelCase fields bind to the
-                    // PascalCase properties.
-                    var err = JsonSerializer.Deserialize<ErrorResponse>(content1,
-                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    // PascalCase properties. An empty, null or non-JSON body keeps the status
+                    // mapping and gets a message of its own.
+                    ErrorResponse? err = null;
+                    try
+                    {
+                        err = JsonSerializer.Deserialize<ErrorResponse>(content1,
+                         new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    }
+                    catch (JsonException) { }
 
                     return ApiResult<VerifyTokenResponse>
-                        .Fail(err.Message, MapStatus(response.StatusCode));
+                        .Fail(err?.Message ?? $"Lỗi từ server ({(int)response.StatusCode}).", MapStatus(response.StatusCode));
                 }
 
                 var data = JsonSerializer.Deserialize<VerifyTokenResponse>(content1,
