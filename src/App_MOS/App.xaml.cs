@@ -84,11 +84,13 @@ public partial class App : Application
         VerifyOutcome result = await ServiceLocator.ExamLaunchService.VerifyTokenAsync(token, _mainWindow.txtVersion.Text, progressStatus, _cts.Token);
         if (!result.Success)
         {
-            _mainWindow!.Activate();
+            _mainWindow?.Activate();
             MessageBox.Show(result.ErrorMessage!, "Lỗi xác thực", MessageBoxButton.OK, MessageBoxImage.Error);
             Current.Shutdown();
             return;
         }
+        // Closed while the token was verified: MainWindow_Closed signs out and exits.
+        if (_mainWindow == null) return;
         XorTimingGuard.LoadMask();
 
         var tokenResonse = result.Data!;
@@ -123,6 +125,9 @@ public partial class App : Application
             while (true)
             {
                 DownloadOutcome download = await ServiceLocator.ExamLaunchService.DownloadExamAsync(tokenResonse, progressDownload, _cts.Token, progressStatus);
+                // The window may have been closed during the download; MainWindow_Closed has then
+                // set _mainWindow to null.
+                if (_mainWindow == null) break;
                 if (!download.Success && !download.Cancelled)
                 {
                     _mainWindow.DownloadOverlay.Visibility = Visibility.Collapsed;
@@ -143,6 +148,7 @@ public partial class App : Application
                 // A short pause lets the last progress and status messages show before the popup
                 // is cleared and the exam file is loaded.
                 await Task.Delay(700);
+                if (_mainWindow == null) break;
                 _mainWindow.ClearPopup();
                 _mainWindow.InputFile(download.ContestPath!, tokenResonse.TestMode == StringTable.CachedString063(), tokenResonse.ExamName, download.ConfigBytes!, download.InfoBytes!, tokenResonse.AnswerVideos);
                 break;
@@ -150,9 +156,9 @@ public partial class App : Application
         }
         catch (Exception ex)
         {
-            _mainWindow!.Activate();
+            _mainWindow?.Activate();
             MessageBox.Show(ex.Message, "Dữ liệu khởi chạy bị lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
-            _mainWindow!.Close();
+            _mainWindow?.Close();
         }
         finally
         {
