@@ -157,13 +157,14 @@ namespace AlveVel
 
                 LoadingOverlay.Visibility = Visibility.Hidden;
                 // Closing the exam view only after a successful post; on failure the exam stays
-                // open and the question label is restored.
+                // open, the question label is restored and the timer display runs on.
                 mosExamView.Close();
             }
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "Lỗi hệ thống", MessageBoxButton.OK, MessageBoxImage.Error);
                 mosExamView.txtQuestion.Text = currentLabelQuestion;
+                mosExamView.TimerTickEvent += MainWindow_TimerTickEvent;
             }
             finally
             {
