@@ -661,9 +661,11 @@ namespace ExamClient
                         object SaveChanges = Microsoft.Office.Interop.Word.WdSaveOptions.wdDoNotSaveChanges;
                         document.Close(ref SaveChanges);
                         Marshal.ReleaseComObject(document);
-                        document = null;
                     }
                     catch (Exception ex) { throw new Exception(ex.Message); }
+                    // Cleared even when Close fails, e.g. on a document the user already closed,
+                    // so the next open does not fail on it again.
+                    finally { document = null; }
                 }
             }
             else

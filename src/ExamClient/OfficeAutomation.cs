@@ -189,11 +189,16 @@ namespace ExamClient
                         // Releasing the COM reference stops the workbook from keeping the Excel
                         // process alive.
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(workBook);
-                        workBook = null;
                     }
                     catch (Exception ex)
                     {
                         throw new Exception(ex.Message);
+                    }
+                    finally
+                    {
+                        // Cleared even when Close fails, e.g. on a workbook the user already
+                        // closed, so the next open does not fail on it again.
+                        workBook = null;
                     }
 
                 }
