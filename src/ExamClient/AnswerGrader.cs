@@ -98,11 +98,14 @@ namespace ExamClient
 
             try
             {
-                // A failure to hand over the document is swallowed, so grading goes on with the
-                // grader's previous document.
+                // A failure to hand over the document fails the grading, as the grader would
+                // otherwise go on with its previous document.
                 SetDocument(file);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                throw new Exception(StringTable.CachedString098() + ex.Message);
+            }
             
 
             try
