@@ -514,7 +514,7 @@ namespace AlveVel
             // Listeners get the position as "project:task", both zero-based. The icon is toggled
             // first, so each event means the mark flipped.
             var markCompleteStr = $"{currentProject}:{index}";
-            MarkCompletedEvent?.Invoke(listFlagIcon[currentProject][index], markCompleteStr);
+            MarkCompletedEvent?.Invoke(listCheckedIcon[currentProject][index], markCompleteStr);
         }
 
         private void btnMarkForReview_Click(object sender, RoutedEventArgs e)

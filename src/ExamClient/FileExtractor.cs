@@ -93,8 +93,9 @@ namespace ExamClient
             }
             catch (Exception ex)
             {
-                // Every failure, including a missing resource, is rethrown as
-                // FileNotFoundException with the inner message.
+                // Every failure, including a missing resource, removes the new temp folder and is
+                // rethrown as FileNotFoundException with the inner message.
+                DeleteDirectory(Path.GetDirectoryName(tempPath)!);
                 throw new FileNotFoundException("Lỗi trích xuất gói: " + ex.Message);
             }
         }
