@@ -16,7 +16,7 @@ namespace AlveVel
 {
     public partial class MOSExamView : Window
     {
-        private int _timentable;
+        private int _timeLimitSeconds;
         private OfficeController _officeManager;
         public Button currentButtonQuestion;
 
@@ -240,13 +240,13 @@ namespace AlveVel
                         this._videoGuideView = new VideoGuideView();
                         btnCheckProject.Visibility = Visibility.Visible;
                         btnHelp.Visibility = Visibility.Visible;
-                        _timentable = 7200;
+                        _timeLimitSeconds = 7200;
                     }
                     else
                     {
                         btnCheckProject.Visibility = Visibility.Collapsed;
                         btnHelp.Visibility = Visibility.Collapsed;
-                        _timentable = 3000;
+                        _timeLimitSeconds = 3000;
                     }
 
                     txtExamName.Text = examName;
@@ -259,7 +259,7 @@ namespace AlveVel
 
                     // This call is not awaited. The countdown keeps running on the UI thread
                     // through its awaits while this method returns.
-                    StartCountdownAsync(TimeSpan.FromSeconds(_timentable));
+                    StartCountdownAsync(TimeSpan.FromSeconds(_timeLimitSeconds));
                 }
                 catch (Exception ex)
                 {
@@ -697,7 +697,7 @@ namespace AlveVel
             }
         }
 
-        public List<List<UserAnswer>> EvaluteAllProjects()
+        public List<List<UserAnswer>> EvaluateAllProjects()
         {
             try
             {
@@ -745,7 +745,7 @@ namespace AlveVel
                 }
 
                 _officeManager?.DismissDialogs();
-                _officeManager?.Close2();
+                _officeManager?.Close();
                 // Each secondary window is closed in its own try block, so one failure does not
                 // stop the others from closing.
                 try { _feedbackDialog?.Close(); } catch { }

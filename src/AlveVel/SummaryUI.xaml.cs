@@ -90,23 +90,23 @@ namespace AlveVel
         {
             // Message is "project:question", zero-based, as MOSExamView sends it; a bad or
             // out-of-range message throws here, inside the exam view's event.
-            string[] infor = message.Split(':', StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = message.Split(':', StringSplitOptions.RemoveEmptyEntries);
 
-            int pos1 = int.Parse(infor[0]);
-            int pos2 = int.Parse(infor[1]);
+            int project = int.Parse(parts[0]);
+            int question = int.Parse(parts[1]);
 
-            listSummaryQuestions[pos1][pos2].ToggleCheckIcon();
+            listSummaryQuestions[project][question].ToggleCheckIcon();
         }
 
         private void MainWindow_MarkForReviewEvent(object? sender, string message)
         {
             // Same "project:question" form as the completed mark.
-            string[] infor = message.Split(':', StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = message.Split(':', StringSplitOptions.RemoveEmptyEntries);
 
-            int pos1 = int.Parse(infor[0]);
-            int pos2 = int.Parse(infor[1]);
+            int project = int.Parse(parts[0]);
+            int question = int.Parse(parts[1]);
 
-            listSummaryQuestions[pos1][pos2].ToggleFlagIcon();
+            listSummaryQuestions[project][question].ToggleFlagIcon();
         }
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
@@ -127,7 +127,7 @@ namespace AlveVel
             mosExamView.MarkCompletedEvent -= MainWindow_MarkCompletedEvent;
         }
 
-        public async Task EvaluteAllProjects()
+        public async Task EvaluateAllProjects()
         {
             string currentLabelQuestion = mosExamView.txtQuestion.Text;
             try
@@ -150,7 +150,7 @@ namespace AlveVel
                 // Hiển thị vòng xoay UI, chỉ chặn SummaryUI
                 LoadingOverlay.Visibility = Visibility.Visible;
                 // tính 
-                List<List<UserAnswer>> userAnswers = await Task.Run(() => mosExamView.EvaluteAllProjects());
+                List<List<UserAnswer>> userAnswers = await Task.Run(() => mosExamView.EvaluateAllProjects());
 
                 // gửi Answer lên máy chủ
                 await PostAnswerToServer(mosExamView.ExamId, mosExamView.ExamMode, userAnswers, thoiGian);
@@ -235,7 +235,7 @@ namespace AlveVel
             // evaluation and post.
             btnFinish.IsEnabled = false;
             // Nhấn nút OK => Hoàn thành và back về trang trước đó
-            await EvaluteAllProjects();
+            await EvaluateAllProjects();
             btnFinish.IsEnabled = true;
         }
 

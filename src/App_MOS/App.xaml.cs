@@ -93,9 +93,9 @@ public partial class App : Application
         if (_mainWindow == null) return;
         XorTimingGuard.LoadMask();
 
-        var tokenResonse = result.Data!;
+        var tokenResponse = result.Data!;
 
-        _mainWindow.ExamId = tokenResonse.ExamId;
+        _mainWindow.ExamId = tokenResponse.ExamId;
 
         var progressDownload = new Progress<double>(p =>
         {
@@ -124,7 +124,7 @@ public partial class App : Application
             // cancellation source.
             while (true)
             {
-                DownloadOutcome download = await ServiceLocator.ExamLaunchService.DownloadExamAsync(tokenResonse, progressDownload, _cts.Token, progressStatus);
+                DownloadOutcome download = await ServiceLocator.ExamLaunchService.DownloadExamAsync(tokenResponse, progressDownload, _cts.Token, progressStatus);
                 // The window may have been closed during the download; MainWindow_Closed has then
                 // set _mainWindow to null.
                 if (_mainWindow == null) break;
@@ -150,7 +150,7 @@ public partial class App : Application
                 await Task.Delay(700);
                 if (_mainWindow == null) break;
                 _mainWindow.ClearPopup();
-                _mainWindow.InputFile(download.ContestPath!, tokenResonse.TestMode == StringTable.CachedString063(), tokenResonse.ExamName, download.ConfigBytes!, download.InfoBytes!, tokenResonse.AnswerVideos);
+                _mainWindow.InputFile(download.ContestPath!, tokenResponse.TestMode == StringTable.CachedString063(), tokenResponse.ExamName, download.ConfigBytes!, download.InfoBytes!, tokenResponse.AnswerVideos);
                 break;
             }
         }

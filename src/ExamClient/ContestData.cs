@@ -38,10 +38,10 @@ namespace ExamClient
             // extractedContestPath holds the projects the user works on; extractedContestPathCopy keeps the originals
             try
             {
-                extractedContestPath = FileExtractor.ExtractZip2(path, ArchiveSettings.PasswordZip);
+                extractedContestPath = FileExtractor.ExtractZip(path, ArchiveSettings.PasswordZip);
                 // The package is extracted twice so a project can be reset without reopening the
                 // archive.
-                extractedContestPathCopy = FileExtractor.ExtractZip2(path, ArchiveSettings.PasswordZip);
+                extractedContestPathCopy = FileExtractor.ExtractZip(path, ArchiveSettings.PasswordZip);
             }
             catch (Exception ex)
             {

@@ -14,7 +14,7 @@ namespace ExamClient
         /// <param name="zipFilePath"></param>
         /// <param name="password"></param>
         /// <returns>Returns path for extracted directory</returns>
-        public static string ExtractZip2(string zipFilePath, string password)
+        public static string ExtractZip(string zipFilePath, string password)
         {
             // Tạo thư mục tạm
             string tempPath = Path.GetTempPath();

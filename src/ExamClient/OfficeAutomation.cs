@@ -224,7 +224,7 @@ namespace ExamClient
         }
 
         //Khi đóng cửa sổ hiện tại và Excel Applicatiom
-        public override void Close2()
+        public override void Close()
         {
             // May restart Excel just before quitting it, when it was already closed.
             CloseDocument();

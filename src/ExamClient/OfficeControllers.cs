@@ -39,7 +39,7 @@ namespace ExamClient
             return Directory.GetFiles(directory).FirstOrDefault(f => Path.GetFileNameWithoutExtension(f).Equals(fileNameWithoutExt, System.StringComparison.OrdinalIgnoreCase));
         }
 
-        public abstract void Close2();
+        public abstract void Close();
         public abstract void LoadContest(string filename, byte[] graderBytes, byte[] contestDataBytes);
         public abstract void OpenSlide(int num);
         public abstract void OpenFile(string path);
@@ -150,10 +150,7 @@ namespace ExamClient
             int x = (int)(workArea.Left * scaleX) + width / 4;
             int y = (int)(workArea.Top * scaleY);
 
-            int width2 = width * 3 / 4;
-            int height2 = height;
-
-            MoveWindow(officeHwnd, x, y, width2, height2, true);
+            MoveWindow(officeHwnd, x, y, width * 3 / 4, height, true);
         }
 
         public override void OpenSlide(int num)
@@ -288,7 +285,7 @@ namespace ExamClient
             StartApp();
         }
 
-        public override void Close2()
+        public override void Close()
         {
             CloseDocument();
             // Temporary project files are removed before PowerPoint quits.
@@ -587,11 +584,7 @@ namespace ExamClient
             int x = (int)(workArea.Left * scaleX) + width / 4;
             int y = (int)(workArea.Top * scaleY);
 
-            int width2 = width * 3 / 4;
-            int height2 = height;
-
-
-            MoveWindow(officeHwnd, x, y, width2, height2, true);
+            MoveWindow(officeHwnd, x, y, width * 3 / 4, height, true);
         }
 
         public override void OpenSlide(int num)
@@ -687,7 +680,7 @@ namespace ExamClient
             }
         }
 
-        public override void Close2()
+        public override void Close()
         {            
             CloseDocument();
             contestData?.CleanupTempFiles();

@@ -31,7 +31,7 @@ namespace ExamClient
 
                 // The body is read before the status check because both the error and the success
                 // paths parse it.
-                var content1 = await response.Content.ReadAsStringAsync();
+                var body = await response.Content.ReadAsStringAsync();
 
                 if (!response.IsSuccessStatusCode)
                 {
@@ -41,7 +41,7 @@ namespace ExamClient
                     ErrorResponse? err = null;
                     try
                     {
-                        err = JsonSerializer.Deserialize<ErrorResponse>(content1,
+                        err = JsonSerializer.Deserialize<ErrorResponse>(body,
                          new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                     }
                     catch (JsonException) { }
@@ -50,7 +50,7 @@ namespace ExamClient
                         .Fail(err?.Message ?? $"Lỗi từ server ({(int)response.StatusCode}).", MapStatus(response.StatusCode));
                 }
 
-                var data = JsonSerializer.Deserialize<VerifyTokenResponse>(content1,
+                var data = JsonSerializer.Deserialize<VerifyTokenResponse>(body,
                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 // A body of the JSON literal null deserializes to null and is reported as a
                 // network error.
