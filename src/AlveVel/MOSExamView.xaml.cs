@@ -482,7 +482,7 @@ namespace AlveVel
             if (currentButtonQuestion == null) return;
 
             int index = int.Parse(currentButtonQuestion.Tag.ToString());
-            string explanation = _officeManager.GetAnswerCategory(currentProject, index);
+            string explanation = _officeManager.GetAnswerHint(currentProject, index);
 
             if (string.IsNullOrEmpty(txtHelp.Text))
             {

@@ -6,7 +6,7 @@ using System.Reflection;
 namespace ExamClient
 {
     /// <summary>
-    /// Holds one list of pass/fail flags per project, indexed by category then question, and runs a
+    /// Holds one list of pass/fail flags per project, indexed by project then question, and runs a
     /// grading assembly loaded from bytes through reflection.
     /// </summary>
     public class AnswerGrader
@@ -81,19 +81,19 @@ namespace ExamClient
             }
         }
 
-        public void ResetAnswers(int category)
+        public void ResetAnswers(int project)
         {
-            // Only an empty outer list is guarded; a category outside the range still throws.
+            // Only an empty outer list is guarded; a project outside the range still throws.
             if (listAnswers == null || listAnswers.Count == 0)
                 return;
 
-            for (int i = 0; i < listAnswers[category].Count; i++)
+            for (int i = 0; i < listAnswers[project].Count; i++)
             {
-                listAnswers[category][i] = false;
+                listAnswers[project][i] = false;
             }
         }
 
-        public List<bool> GradeSlide(int category, object file)
+        public List<bool> GradeSlide(int project, object file)
         {
 
             try
@@ -113,10 +113,10 @@ namespace ExamClient
                 var method = configType.GetMethod(StringTable.CachedString096());
                 if (method != null)
                 {
-                    object[] args = { category };
+                    object[] args = { project };
                     // The stored list is replaced by the grader's result; if that result is not a
                     // List<bool>, the stored entry becomes null.
-                    return listAnswers[category] = method.Invoke(configInstance, args) as List<bool>;
+                    return listAnswers[project] = method.Invoke(configInstance, args) as List<bool>;
                 }
                 else
                 {

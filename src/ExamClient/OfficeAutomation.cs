@@ -393,9 +393,8 @@ namespace ExamClient
         }
 
         //Lấy hint của câu hỏi i,j chuyển tiếp cho contestData
-        public override string GetAnswerCategory(int i, int j)
+        public override string GetAnswerHint(int i, int j)
         {
-            // Returns the hint, not the category, despite the method name.
             return contestData.GetHint(i, j);
         }
 

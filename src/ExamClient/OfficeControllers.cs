@@ -46,8 +46,8 @@ namespace ExamClient
         public abstract void Save();
         public abstract void FocusSlide(int num);
         public abstract void DismissDialogs();
-        public abstract void OpenSlideForGrading(int category);
-        public abstract List<bool> GetSlideResults(int category);
+        public abstract void OpenSlideForGrading(int project);
+        public abstract List<bool> GetSlideResults(int project);
         public abstract List<List<AlveVel.Models.UserAnswer>> GetUserAnswers();
         protected abstract void CloseDocument();
         public abstract void PositionWindowSplit();
@@ -55,9 +55,9 @@ namespace ExamClient
         protected abstract bool IsAppRunning();
         public abstract void SweepPopups();
         public abstract string GetAnswerContent(int num, int index);
-        public abstract string GetAnswerCategory(int num, int index);
+        public abstract string GetAnswerHint(int num, int index);
         public abstract int GetAnswerScore(int num, int index);
-        public abstract int GetAnswerCount(int category);
+        public abstract int GetAnswerCount(int project);
         public abstract int GetSectionCount();
         public abstract ContestData GetContestData();
     }
@@ -199,7 +199,7 @@ namespace ExamClient
             CloseDocument();
 
             // The project is restored before opening so grading reads the restored file, then the
-            // old flags of that category are cleared.
+            // old flags of that project are cleared.
             contestData.RestoreProject(num);
 
             presentation = pptApp.Presentations.Open(
@@ -334,10 +334,9 @@ namespace ExamClient
         }
 
         /// <summary>
-        /// Despite the name, this only brings the main window forward and sends Escape twice to
-        /// close an open dialog or menu.
+        /// Brings the main window forward and sends Escape twice to close an open dialog or menu.
         /// </summary>
-        private void MinimizeMainWindow()
+        private void SendEscapeKeys()
         {
             if (officeHwnd == System.IntPtr.Zero) { return; }
 
@@ -358,7 +357,7 @@ namespace ExamClient
         public override void DismissDialogs()
         {
             if (pptApp == null) { return; }
-            MinimizeMainWindow();
+            SendEscapeKeys();
             Thread.Sleep(200);
         }
 
@@ -464,12 +463,12 @@ namespace ExamClient
             return contestData.GetScore(num, index);
         }
 
-        public override int GetAnswerCount(int category)
+        public override int GetAnswerCount(int project)
         {
-            return contestData.GetQuestionCount(category);
+            return contestData.GetQuestionCount(project);
         }
 
-        public override string GetAnswerCategory(int num, int index)
+        public override string GetAnswerHint(int num, int index)
         {
             return contestData.GetHint(num, index);
         }
@@ -725,7 +724,7 @@ namespace ExamClient
             return listResult;
         }
 
-        private void MinimizeMainWindow()
+        private void SendEscapeKeys()
         {
             if (officeHwnd == System.IntPtr.Zero) { return; }
 
@@ -744,7 +743,7 @@ namespace ExamClient
         public override void DismissDialogs()
         {
             if (wordApp == null) { return; }
-            MinimizeMainWindow();
+            SendEscapeKeys();
             Thread.Sleep(200);
         }
 
@@ -832,7 +831,7 @@ namespace ExamClient
             return contestData.GetContent(num, index);
         }
 
-        public override string GetAnswerCategory(int num, int index)
+        public override string GetAnswerHint(int num, int index)
         {
             return contestData.GetHint(num, index);
         }
@@ -841,9 +840,9 @@ namespace ExamClient
             return contestData.GetScore(num, index);
         }
 
-        public override int GetAnswerCount(int category)
+        public override int GetAnswerCount(int project)
         {
-            return contestData.GetQuestionCount(category);
+            return contestData.GetQuestionCount(project);
         }
 
         public override int GetSectionCount()
