@@ -701,8 +701,7 @@ namespace AlveVel
         {
             try
             {
-                var result = _officeManager.GetUserAnswers();
-                return result;
+                return _officeManager.GetUserAnswers();
             }
             catch (Exception ex)
             {
@@ -834,7 +833,7 @@ namespace AlveVel
             {
                 ScaleBottomDockWindow();
                 _officeManager.PositionWindow();
-                _isPinnedToBottom = (true);
+                _isPinnedToBottom = true;
             }
         }
 

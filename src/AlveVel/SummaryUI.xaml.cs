@@ -210,10 +210,9 @@ namespace AlveVel
                 }
                 else
                 {
-                    string ServerError = "Chi tiết lỗi: ";
                     // A failed post is turned into an exception so the caller's message box shows
                     // the server's reason.
-                    throw new Exception(ServerError + result.ErrorMessage);
+                    throw new Exception("Chi tiết lỗi: " + result.ErrorMessage);
                 }
             }
             catch (Exception)

@@ -90,7 +90,7 @@ namespace ExamClient
                 error = ex;
             }
 
-            // Lu√¥n dispose async
+            // Luôn dispose async
             await outputStream.DisposeAsync();
 
             // Rethrowing here resets the exception's stack trace to this line.

@@ -48,7 +48,7 @@ namespace ExamClient
             excelApp.Visible = true;
 
             // Stored so popup sweeping, positioning and key sending target this instance's window.
-            officeHwnd = (IntPtr)excelApp.Hwnd;
+            officeHwnd = excelApp.Hwnd;
 
             PositionWindow();
         }
@@ -292,12 +292,12 @@ namespace ExamClient
             // Short pauses let the foreground change and each key press reach Excel before the
             // next one.
             Thread.Sleep(100);
-            keybd_event((byte)VK_ESCAPE, 0, 0, 0);
-            keybd_event((byte)VK_ESCAPE, 0, KEYEVENTF_KEYUP, 0);
+            keybd_event(VK_ESCAPE, 0, 0, 0);
+            keybd_event(VK_ESCAPE, 0, KEYEVENTF_KEYUP, 0);
             Thread.Sleep(100);
             // A second Escape closes a second layer, such as a dialog opened over a cell edit.
-            keybd_event((byte)VK_ESCAPE, 0, 0, 0);
-            keybd_event((byte)VK_ESCAPE, 0, KEYEVENTF_KEYUP, 0);
+            keybd_event(VK_ESCAPE, 0, 0, 0);
+            keybd_event(VK_ESCAPE, 0, KEYEVENTF_KEYUP, 0);
             Thread.Sleep(300);
         }
 

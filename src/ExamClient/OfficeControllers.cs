@@ -603,9 +603,7 @@ namespace ExamClient
             CloseDocument();
 
             object oPath = path;
-            var openFile = wordApp.Documents.Open(ref oPath);
-
-            document = openFile;
+            document = wordApp.Documents.Open(ref oPath);
         }
 
         public override void Save()
@@ -633,8 +631,7 @@ namespace ExamClient
 
             contestData.RestoreProject(num);
             object oPath = contestData.GetProjectPath(num);
-            var openFile = wordApp.Documents.Open(ref oPath);
-            document = openFile;
+            document = wordApp.Documents.Open(ref oPath);
 
             grader.ResetAnswers(num);
         }

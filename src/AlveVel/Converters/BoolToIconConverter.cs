@@ -37,8 +37,8 @@ namespace AlveVel.Converters
                 var icons = parameter.ToString().Split('|');
                 if (icons.Length == 2)
                 {
-                    string trueIcon = icons[0].Trim() ?? ""; ;  // Icon khi value = true
-                    string falseIcon = icons[1].Trim() ?? ""; ;  // Icon khi value = false
+                    string trueIcon = icons[0].Trim();  // Icon khi value = true
+                    string falseIcon = icons[1].Trim();  // Icon khi value = false
 
                     if (!string.IsNullOrEmpty(trueIcon) && !string.IsNullOrEmpty(falseIcon))
                     {
